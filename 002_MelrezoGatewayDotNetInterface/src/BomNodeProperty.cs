@@ -1,0 +1,95 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Diagnostics;
+
+namespace Melrezo.Gateway.DotNetInterface
+{
+    /// <summary>
+    /// Forward-only cursor over a node's properties; call next() before reading Label or Value.
+    /// </summary>
+    public class BomNodeProperty
+    {
+        private IntPtr nodePtr;
+        /// <summary>
+        /// Holds a native iterator index, not a pointer; -1 means before the first property or past
+        /// the last.
+        /// </summary>
+        private int iterPtr;
+
+        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        internal static extern Int32 BOMNode_GetNextPropertyIter(IntPtr pNode, Int32 pIter);
+
+        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        internal static extern void BOMNode_GetPropertyName(IntPtr pNode, Int32 pIter, StringBuilder s);
+
+        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        internal static extern Int32 BOMNode_GetPropertyType(IntPtr pNode, Int32 pIter);
+
+        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        internal static extern double BOMNode_GetPropertyDouble(IntPtr pNode, Int32 pIter);
+
+        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        internal static extern bool BOMNode_GetPropertyBoolean(IntPtr pNode, Int32 pIter);
+
+        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        internal static extern void BOMNode_GetPropertyText(IntPtr pNode, Int32 pIter, StringBuilder s);
+
+        public BomNodeProperty(IntPtr nodePtr)
+        {
+            this.nodePtr = nodePtr;
+            iterPtr = -1;
+        }
+
+        /// <summary>
+        /// Returns false once the native side hands back -1; reading Label or Value after that
+        /// passes -1 to native code.
+        /// </summary>
+        public bool next()
+        {
+            iterPtr = BOMNode_GetNextPropertyIter(nodePtr, iterPtr);
+            return iterPtr != -1;
+        }
+
+        public string Label
+        {
+            get
+            {
+                // Names and text are cut to the 256-character buffer capacity.
+                StringBuilder s = new StringBuilder(256);
+                BOMNode_GetPropertyName(nodePtr, iterPtr, s);
+                return s.ToString();
+            }
+        }
+
+        public Object Value
+        {
+            get
+            {
+                Int32 type = BOMNode_GetPropertyType(nodePtr, iterPtr);
+                // Native type codes map to three managed types: 0 to bool, 1 and 2 to double, 3
+                // and 4 to string.
+                switch (type)
+                {
+                    case 0:
+                        return BOMNode_GetPropertyBoolean(nodePtr, iterPtr);
+                    case 1:
+                    case 2:
+                        return BOMNode_GetPropertyDouble(nodePtr, iterPtr);
+                    case 3:
+                    case 4:
+                        StringBuilder s = new StringBuilder(256);
+                        BOMNode_GetPropertyText(nodePtr, iterPtr, s);
+                        return s.ToString();
+                    // An unknown code is logged and yields null instead of throwing, so callers
+                    // must handle a null value.
+                    default:
+                        Trace.TraceError("Unknown BomNode property type: {0}", type);
+                        break;
+                }
+                return null;
+            }
+        }
+    }
+}
