@@ -247,7 +247,7 @@ namespace ADI2012
             count++;
 
             // only update properties when we are not syncing, to avoid re-entrance issues
-            if (Gateway.BillOfMaterials.SyncState == BillOfMaterials.SyncStates.Updating)
+            if (Gateway.BillOfMaterials.SyncState == BillOfMaterials.SyncStates.UpdateInProgress)
             {
                 // This early return skips the SetObserverSyncCompleted call at the end of the
                 // method.
@@ -723,7 +723,7 @@ namespace ADI2012
             }
             else
             {
-                root = new BomNode(assemblyDocument.DisplayName, "Metric (Consistent)", billOfMaterials, Constants.BomNodeTypeEnum.kAssembly);
+                root = new BomNode(assemblyDocument.DisplayName, "Metric (Consistent)", billOfMaterials, Constants.BomNodeTypeEnum.Assembly);
                 documentNodes.Add(assemblyDocument.FullDocumentName, root);
             }
             List<BomNode> childList = new List<BomNode>();
@@ -815,7 +815,7 @@ namespace ADI2012
             }
             else
             {
-                node = new BomNode(name, "Metric (Consistent)", billOfMaterials, Constants.BomNodeTypeEnum.kPart);
+                node = new BomNode(name, "Metric (Consistent)", billOfMaterials, Constants.BomNodeTypeEnum.Part);
                 Trace.TraceInformation("Creating a new part named: {0}, from: {1}", name, partDocument.FullDocumentName);
                 documentNodes.Add(partDocument.FullDocumentName, node);
             }
@@ -1098,7 +1098,7 @@ namespace ADI2012
         protected override void Select(IntPtr gatewayModel)
         {
             Trace.TraceInformation("ADIHostController.Select(IntPtr gatewayModel): Gateway.BillOfMaterials.SyncState == {0}, selfUpdate={1}, mUpdateHighlightsNeeded={2}", Gateway.BillOfMaterials.SyncState, selfUpdate, mUpdateHighlightsNeeded);
-            if (Gateway.BillOfMaterials.SyncState == BillOfMaterials.SyncStates.Synced && !selfUpdate)
+            if (Gateway.BillOfMaterials.SyncState == BillOfMaterials.SyncStates.UpToDate && !selfUpdate)
             {
                 SelectNodes(Gateway.BillOfMaterials.RootNodes);
             }
@@ -1106,7 +1106,7 @@ namespace ADI2012
             {
                 SetHighlights(currentDocument);
             }
-            else if (Gateway.BillOfMaterials.SyncState == BillOfMaterials.SyncStates.Updating
+            else if (Gateway.BillOfMaterials.SyncState == BillOfMaterials.SyncStates.UpdateInProgress
                      && selfUpdate == true)
             {
                 lock (lockObject)
@@ -1151,7 +1151,7 @@ namespace ADI2012
         public void UpdateSelectedItemsInGui()
         {
             Trace.TraceInformation("UpdateSelectedItemsInGui: Gateway.BillOfMaterials.SyncState is {0}", Gateway.BillOfMaterials.SyncState);
-            if (Gateway.BillOfMaterials.SyncState == BillOfMaterials.SyncStates.Updating)
+            if (Gateway.BillOfMaterials.SyncState == BillOfMaterials.SyncStates.UpdateInProgress)
             {
                 SetHighlights(currentDocument);
             }
@@ -1390,7 +1390,7 @@ namespace ADI2012
             Trace.TraceInformation("ADIHostController.ActivateNode(IntPtr nodePtr): Gateway.BillOfMaterials.SyncState == {0}, selfUpdate={1}",Gateway.BillOfMaterials.SyncState,selfUpdate);
             int context = currentDocument.ReferenceKeyManager.LoadContextFromArray(ref mContextData);
 
-            if (Gateway.BillOfMaterials.SyncState == BillOfMaterials.SyncStates.Synced
+            if (Gateway.BillOfMaterials.SyncState == BillOfMaterials.SyncStates.UpToDate
                   && !selfUpdate)
             {
                 BomNode node = new BomNode(Gateway.BillOfMaterials, nodePtr);
@@ -1421,7 +1421,7 @@ namespace ADI2012
                     }
                 }
             }
-            else if (Gateway.BillOfMaterials.SyncState == BillOfMaterials.SyncStates.Updating
+            else if (Gateway.BillOfMaterials.SyncState == BillOfMaterials.SyncStates.UpdateInProgress
                      && activatingNode == true)
             {
                 lock (lockObject)
