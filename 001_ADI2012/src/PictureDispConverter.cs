@@ -11,7 +11,7 @@ namespace ADI2012
     {
         public static stdole.IPictureDisp ToIPictureDisp(Image image)
         {
-            return new ImagePicture(new Bitmap(image));
+            return new ImagePicture(image);
         }
 
         private class ImagePicture : stdole.IPictureDisp
@@ -19,12 +19,12 @@ namespace ADI2012
             // OLE picture sizes are in HIMETRIC units: hundredths of a millimetre.
             private const double HimetricPerInch = 2540.0;
 
-            private readonly Bitmap bitmap;
+            private readonly Image image;
             private IntPtr handle;
 
-            public ImagePicture(Bitmap bitmap)
+            public ImagePicture(Image image)
             {
-                this.bitmap = bitmap;
+                this.image = image;
             }
 
             public int Handle
@@ -33,7 +33,7 @@ namespace ADI2012
                 {
                     if (handle == IntPtr.Zero)
                     {
-                        handle = bitmap.GetHbitmap();
+                        handle = new Bitmap(image).GetHbitmap();
                     }
                     return handle.ToInt32();
                 }
@@ -49,12 +49,12 @@ namespace ADI2012
 
             public int Width
             {
-                get { return (int)Math.Round(bitmap.Width * HimetricPerInch / bitmap.HorizontalResolution); }
+                get { return (int)Math.Round(image.Width * HimetricPerInch / image.HorizontalResolution); }
             }
 
             public int Height
             {
-                get { return (int)Math.Round(bitmap.Height * HimetricPerInch / bitmap.VerticalResolution); }
+                get { return (int)Math.Round(image.Height * HimetricPerInch / image.VerticalResolution); }
             }
 
             public void Render(int hdc, int x, int y, int cx, int cy, int xSrc, int ySrc, int cxSrc, int cySrc, IntPtr prcWBounds)
@@ -62,7 +62,7 @@ namespace ADI2012
                 // Draws the whole picture into the target rectangle.
                 using (Graphics graphics = Graphics.FromHdc(new IntPtr(hdc)))
                 {
-                    graphics.DrawImage(bitmap, x, y, cx, cy);
+                    graphics.DrawImage(image, x, y, cx, cy);
                 }
             }
         }

@@ -138,8 +138,15 @@ namespace Inventor
             get { return commands.Count; }
         }
 
+        /// <summary>
+        /// Throws when the command is on the list already.
+        /// </summary>
         public void Add(ControlDefinition command)
         {
+            if (commands.Contains(command))
+            {
+                throw new ArgumentException(command.InternalName + " is on the list already");
+            }
             commands.Add(command);
         }
 
