@@ -877,7 +877,7 @@ static void window_command(Gateway *g, char *verb, char *rest)
             if (!await(g, is_acknowledged)) return;
         }
         walk(g->roots, g->root_count, print_node, 0, g->active);
-        say("production volume: %d\nwindow: %s\n", g->production_volume, g->shown ? "shown" : "hidden");
+        say("production volume: %d\nwindow: %s, redrawn %d times\n", g->production_volume, g->shown ? "shown" : "hidden", g->redraws);
     } else if (!strcmp(verb, "select") || !strcmp(verb, "activate")) {
         Search s = {0};
         NodeList chosen = {0};
