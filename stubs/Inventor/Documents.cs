@@ -166,9 +166,14 @@ namespace Inventor
             return occurrence;
         }
 
-        internal ComponentOccurrence Find(string name)
+        /// <summary>
+        /// Finds an occurrence by its path from here, such as "Housing:1/Cover:1"; null when none.
+        /// </summary>
+        public ComponentOccurrence Find(string path)
         {
-            return occurrences.FirstOrDefault(o => o.Name == name);
+            string[] names = path.Split(new[] { '/' }, 2);
+            ComponentOccurrence occurrence = occurrences.FirstOrDefault(o => o.Name == names[0]);
+            return occurrence == null || names.Length == 1 ? occurrence : occurrence.SubOccurrences.Find(names[1]);
         }
 
         public IEnumerator GetEnumerator()
@@ -310,19 +315,8 @@ namespace Inventor
             {
                 return false;
             }
-            ComponentOccurrences occurrences = assembly.ComponentDefinition.Occurrences;
-            ComponentOccurrence occurrence = null;
-            foreach (string name in Encoding.UTF8.GetString(referenceKey).Split('/'))
-            {
-                occurrence = occurrences.Find(name);
-                if (occurrence == null)
-                {
-                    return false;
-                }
-                occurrences = occurrence.SubOccurrences;
-            }
-            result = occurrence;
-            return true;
+            result = assembly.ComponentDefinition.Occurrences.Find(Encoding.UTF8.GetString(referenceKey));
+            return result != null;
         }
     }
 

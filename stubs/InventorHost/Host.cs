@@ -202,18 +202,7 @@ namespace InventorHost
         private ComponentOccurrence Find(string path)
         {
             var assembly = Application.ActiveDocument as AssemblyDocument;
-            ComponentOccurrence found = null;
-            IEnumerable<ComponentOccurrence> occurrences = assembly == null ? null : assembly.ComponentDefinition.Occurrences.Cast<ComponentOccurrence>();
-            foreach (string name in path.Split('/'))
-            {
-                found = occurrences == null ? null : occurrences.FirstOrDefault(o => o.Name == name);
-                if (found == null)
-                {
-                    return null;
-                }
-                occurrences = found.SubOccurrences.Cast<ComponentOccurrence>();
-            }
-            return found;
+            return assembly == null ? null : assembly.ComponentDefinition.Occurrences.Find(path);
         }
 
         private string Select(List<string> paths)

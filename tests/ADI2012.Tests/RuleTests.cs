@@ -134,7 +134,7 @@ namespace ADI2012.Tests
                 var gateway = (GatewayController)typeof(BridgeWrapper).GetField("Gateway", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ADIHostController.Instance);
                 BomNode root = gateway.BillOfMaterials.RootNodes.Single();
                 Assert.Equal("error", root.GetProcessLink());
-                Assert.StartsWith("MelrezoProcess::ProcessesDb:", root.Children.OfType<BomNode>().First().Children[1].GetProcessLink());
+                Assert.StartsWith("MelrezoProcess::ProcessesDb:", root.Children[0].Children[1].GetProcessLink());
             }
         }
     }
