@@ -181,49 +181,59 @@ namespace ADI2012
                 while ((bomNode = BOMNodeList_EnumerateBomNodes(nodeVectorPtr, i++)) != IntPtr.Zero)
                 {
                     // HiddenData holds the occurrence reference key as a BSTR, as BuildAssembly
-                    // stores it. This method does not check for the IntPtr.Zero root case.
+                    // stores it. A zero HiddenData marks the root node of a part-only BOM, as
+                    // Sync sets it. That node maps to the open document itself.
                     BomNode node = new BomNode(null, bomNode);
                     string process = node.GetProcessLink();
 
                     var hiddenPointer = node.HiddenData;
 
-                    string idToString = Marshal.PtrToStringBSTR(hiddenPointer);
-                    object someRef;
-                    object reserved;
-                    byte[] hiddenKey = new byte[0];
-                    this.currentDocument.ReferenceKeyManager.StringToKey(idToString, ref hiddenKey);
-                    // A key can fail to bind, for example when the occurrence was removed since
-                    // the last sync. Such nodes are skipped without logging.
-                    bool bindable = this.currentDocument.ReferenceKeyManager.CanBindKeyToObject(ref hiddenKey, context, out someRef, out reserved);
-                    if (bindable)
+                    _Document doc = null;
+                    if (hiddenPointer == IntPtr.Zero)
                     {
-                        ComponentOccurrence compOccurr = someRef as ComponentOccurrence;  // someRef is whatever the user selected in inventor
-                        if (compOccurr != null)
+                        doc = currentDocument;
+                    }
+                    else
+                    {
+                        string idToString = Marshal.PtrToStringBSTR(hiddenPointer);
+                        object someRef;
+                        object reserved;
+                        byte[] hiddenKey = new byte[0];
+                        this.currentDocument.ReferenceKeyManager.StringToKey(idToString, ref hiddenKey);
+                        // A key can fail to bind, for example when the occurrence was removed since
+                        // the last sync. Such nodes are skipped without logging.
+                        bool bindable = this.currentDocument.ReferenceKeyManager.CanBindKeyToObject(ref hiddenKey, context, out someRef, out reserved);
+                        if (bindable)
                         {
-                            _Document doc = compOccurr.Definition.Document as _Document;
-                            if (doc != null)
+                            ComponentOccurrence compOccurr = someRef as ComponentOccurrence;  // someRef is whatever the user selected in inventor
+                            if (compOccurr != null)
                             {
-                                PropertySet userProperties = doc.PropertySets[@"Inventor User Defined Properties"];
-                                Property p = null;
-                                try
-                                {
-                                    // The indexer throws when the property does not exist. That
-                                    // exception is how a missing property is detected here, and
-                                    // the catch then creates it.
-                                    p = userProperties[MMelrezoProcessLinkString];
-                                    p.Value = process;
-                                }
-                                catch (Exception)
-                                {
-                                    // p is non-null only when the lookup worked and assigning the
-                                    // value threw. In that case nothing is written.
-                                    if (p == null)
-                                    {
-                                        // The design here: I can assign a value with the Add method, but only 
-                                        // at the time the property is created.
-                                        userProperties.Add(process, MMelrezoProcessLinkString, null);
-                                    }
-                                }
+                                doc = compOccurr.Definition.Document as _Document;
+                            }
+                        }
+                    }
+
+                    if (doc != null)
+                    {
+                        PropertySet userProperties = doc.PropertySets[@"Inventor User Defined Properties"];
+                        Property p = null;
+                        try
+                        {
+                            // The indexer throws when the property does not exist. That
+                            // exception is how a missing property is detected here, and
+                            // the catch then creates it.
+                            p = userProperties[MMelrezoProcessLinkString];
+                            p.Value = process;
+                        }
+                        catch (Exception)
+                        {
+                            // p is non-null only when the lookup worked and assigning the
+                            // value threw. In that case nothing is written.
+                            if (p == null)
+                            {
+                                // The design here: I can assign a value with the Add method, but only 
+                                // at the time the property is created.
+                                userProperties.Add(process, MMelrezoProcessLinkString, null);
                             }
                         }
                     }

@@ -164,6 +164,20 @@ namespace ADI2012.Tests
         }
 
         [Fact]
+        public void AssignedProcessOnAPartDocumentIsStoredAndReadBack()
+        {
+            using (var s = new Session("part.model"))
+            {
+                s.Do("enter");
+                s.Do("gateway select Bracket.ipt");
+                s.Do("gateway process Injection moulding");
+                Assert.StartsWith("MelrezoProcess::ProcessesDb:", (string)Session.UserProperty((_Document)s.App.ActiveDocument, "Melrezo Process Link"));
+                s.Do("leave");
+                Assert.Contains("Bracket.ipt [part] 8 cm^3 process=Injection moulding (active)", s.Do("enter"));
+            }
+        }
+
+        [Fact]
         public void GatewayPropertiesAreWrittenToParts()
         {
             using (var s = new Session("assembly.model"))
