@@ -191,7 +191,7 @@ namespace ADI2012
                     _Document doc = null;
                     if (hiddenPointer == IntPtr.Zero)
                     {
-                        doc = currentDocument;
+                        doc = this.currentDocument;
                     }
                     else
                     {
