@@ -241,7 +241,7 @@ namespace ADI2012
             }
             catch (Exception e)
             {
-                e.ToString();
+                Trace.TraceError("Failed to assign process links: {0}", e.Message);
             }
 
             Gateway.BillOfMaterials.SetObserverSyncCompleted(this.CBridge);
@@ -1242,9 +1242,9 @@ namespace ADI2012
                     return null;
                 }
 
-                // int.Parse throws when the first part is not a number. BuildPart does not catch
-                // that.
-                int serializeVersion = int.Parse(tokens[0]);
+                // A first part that is not a number leaves the version 0, an unknown version.
+                int serializeVersion;
+                int.TryParse(tokens[0], out serializeVersion);
 
                 MaterialInfo materialInfo = null;
 
@@ -1378,15 +1378,14 @@ namespace ADI2012
                     Trace.TraceError("SetActiveBomeNode: failed to set active node: {0}",e.Message);
                 }
             }
-            else
+            // With no root node, for example before the first sync, there is nothing to activate.
+            else if (Gateway.BillOfMaterials.RootNodes.Count > 0)
             {
-                // This throws when RootNodes is empty, for example before the first sync.
                 BomNode rootNode = Gateway.BillOfMaterials.RootNodes[0];
                 Gateway.BillOfMaterials.SetActiveBomNode(rootNode);
                 Trace.TraceInformation("ADIHostController: Set Active node to root node");
             }
 
-            // Not reached if the root-node branch throws, and updates then stay frozen.
             Gateway.BillOfMaterials.SetFreezeUpdates(false);
         }
 

@@ -372,6 +372,11 @@ namespace ADI2012
 
         public void Deactivate()
         {
+            // The window is null when the constructor failed to make it and no enter made it since.
+            if (this.dockableWindow == null)
+            {
+                return;
+            }
             this.dockableWindow.Visible = false;
             this.dockableWindow.Clear();
             // The window is hidden and emptied before it is deleted from Inventor.

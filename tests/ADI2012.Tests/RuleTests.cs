@@ -35,7 +35,7 @@ namespace ADI2012.Tests
             Assert.Null(Serializer.DeserializeMaterialLink("2:MATERIAL"));
             Assert.Null(Serializer.DeserializeMaterialLink("1:MATERIAL:db:hist:ver:7"));
             Assert.Null(Serializer.DeserializeMaterialLink("2:MATERIAL:db:hist:ver"));
-            Assert.Throws<FormatException>(() => Serializer.DeserializeMaterialLink("x:MATERIAL:db"));
+            Assert.Null(Serializer.DeserializeMaterialLink("x:MATERIAL:db"));
         }
 
         [Fact]
