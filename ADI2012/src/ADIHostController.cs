@@ -102,7 +102,7 @@ namespace ADI2012
         #endregion Member Fields
 
         private ADIHostController(Application hostingApplication)
-            : base("Autodesk Inventor 2012", "MelrezoAddIn")
+            : base("Autodesk Inventor 2012", Melrezo.Gateway.VersionInfo.AUTODESK_PRODUCT_IDENTIFIER)
         {
             // Starts empty rather than null, because later calls pass this array by ref to
             // LoadContextFromArray.
@@ -215,7 +215,7 @@ namespace ADI2012
 
                     if (doc != null)
                     {
-                        PropertySet userProperties = doc.PropertySets[@"Inventor User Defined Properties"];
+                        PropertySet userProperties = doc.PropertySets[Constants.InventorUserDefinedProperties];
                         Property p = null;
                         try
                         {
@@ -306,7 +306,7 @@ namespace ADI2012
 
                     if (document != null)
                     {
-                        PropertySet userProperties = document.PropertySets[@"Inventor User Defined Properties"];
+                        PropertySet userProperties = document.PropertySets[Constants.InventorUserDefinedProperties];
                         BomNodeProperty property = node.GetProperties();
 
                         // Each property is handled on its own. A failed lookup creates the
@@ -626,12 +626,12 @@ namespace ADI2012
                             if (productionVolume > 0)
                             {
                                 Gateway.BillOfMaterials.SetSalesVolume(productionVolume);
-                                Trace.TraceInformation("Set {0} to: {1}", "Production Volume", productionVolume);
+                                Trace.TraceInformation("Set {0} to: {1}", Constants.ProductionVolume, productionVolume);
                             }
                         }
                         catch (Exception e)
                         {
-                            Trace.TraceError("Failed to set {0}: {1}", "Production Volume", e.Message);
+                            Trace.TraceError("Failed to set {0}: {1}", Constants.ProductionVolume, e.Message);
                         }
                         break;
                     case Inventor.DocumentTypeEnum.kPartDocumentObject:
@@ -683,13 +683,13 @@ namespace ADI2012
             try
             {
                 // Read the project volume property from the document
-                PropertySet propertySet = activeDocument.PropertySets["Inventor User Defined Properties"];
+                PropertySet propertySet = activeDocument.PropertySets[Constants.InventorUserDefinedProperties];
                 if (propertySet != null)
                 {
                     Inventor.Property property = null;
                     try
                     {
-                        property = propertySet["Production Volume"];
+                        property = propertySet[Constants.ProductionVolume];
                         try
                         {
                             int productionVolume = (int)property.Value;
@@ -697,18 +697,18 @@ namespace ADI2012
                         }
                         catch (Exception e)
                         {
-                            Trace.TraceInformation("Couldn't convert '{0}' Property to a number: {1}", "Production Volume", e.Message);
+                            Trace.TraceInformation("Couldn't convert '{0}' Property to a number: {1}", Constants.ProductionVolume, e.Message);
                         }
                     }
                     catch (Exception e)
                     {
-                        Trace.TraceInformation("Couldn't find '{0}' Property: {1}", "Production Volume", e.Message);
+                        Trace.TraceInformation("Couldn't find '{0}' Property: {1}", Constants.ProductionVolume, e.Message);
                     }
                 }
             }
             catch (Exception e)
             {
-                Trace.TraceError("Failed to get '{0}' PropertySet: {1}", "Inventor User Defined Properties", e.Message);
+                Trace.TraceError("Failed to get '{0}' PropertySet: {1}", Constants.InventorUserDefinedProperties, e.Message);
             }
             return -1;
         }
@@ -733,7 +733,7 @@ namespace ADI2012
             }
             else
             {
-                root = new BomNode(assemblyDocument.DisplayName, "Metric (Consistent)", billOfMaterials, Constants.BomNodeTypeEnum.Assembly);
+                root = new BomNode(assemblyDocument.DisplayName, Constants.UnitSystem, billOfMaterials, Constants.BomNodeTypeEnum.Assembly);
                 documentNodes.Add(assemblyDocument.FullDocumentName, root);
             }
             List<BomNode> childList = new List<BomNode>();
@@ -825,14 +825,14 @@ namespace ADI2012
             }
             else
             {
-                node = new BomNode(name, "Metric (Consistent)", billOfMaterials, Constants.BomNodeTypeEnum.Part);
+                node = new BomNode(name, Constants.UnitSystem, billOfMaterials, Constants.BomNodeTypeEnum.Part);
                 Trace.TraceInformation("Creating a new part named: {0}, from: {1}", name, partDocument.FullDocumentName);
                 documentNodes.Add(partDocument.FullDocumentName, node);
             }
 
             PartComponentDefinition partCompDef = partDocument.ComponentDefinition;
             // The volume from MassProperties is passed with the unit label "cm^3".
-            node.SetVolume(partCompDef.MassProperties.Volume, "cm^3");
+            node.SetVolume(partCompDef.MassProperties.Volume, Constants.VolumeUnit);
 
             // Retrieve the material from the PartDocument and set it on the node
             Inventor.Material unitMaterial = partCompDef.Material;
@@ -861,7 +861,7 @@ namespace ADI2012
             // Retrieve the process from the PartDocument and set it on the node
             try
             {
-                Inventor.PropertySet userProperties = partDocument.PropertySets[@"Inventor User Defined Properties"];
+                Inventor.PropertySet userProperties = partDocument.PropertySets[Constants.InventorUserDefinedProperties];
                 if (userProperties != null)
                 {
                     Inventor.Property p = null;
@@ -1313,10 +1313,10 @@ namespace ADI2012
             Gateway.BillOfMaterials.RemoveObserver(this.CBridge);
         }
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr BOMNodeList_EnumerateBomNodes(IntPtr bomNodeList, int index);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl)]
         private static extern void StopBridge(IntPtr BridgePtr);
 
         /// <summary>

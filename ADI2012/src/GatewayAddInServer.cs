@@ -61,14 +61,14 @@ namespace ADI2012
                     // Looking up a missing environment throws, and the catch below then creates
                     // it, so an environment left by an earlier session is reused instead of added
                     // twice.
-                    this.environment = mUIM.Environments["EcoMaterialsAdviser"];
+                    this.environment = mUIM.Environments[GatewayEnvironment.InternalName];
                     this.environment.LargeIcon = gateway32;
                     this.environment.StandardIcon = gateway16;
                     }
                 // Try to create a new environment for the CustomEnvironmentAddIn & add it to the UI
                 catch (Exception)
                     {
-                    this.environment = mUIM.Environments.Add("Eco Materials Adviser", "EcoMaterialsAdviser", AddInGuid(GetType()), gateway16, gateway32);
+                    this.environment = mUIM.Environments.Add(GatewayEnvironment.Name, GatewayEnvironment.InternalName, AddInGuid(GetType()), gateway16, gateway32);
                     }
 
                 // Remove all commands from the disabled command list for the new environment

@@ -14,62 +14,62 @@ namespace Melrezo.Gateway.DotNetInterface
 
         internal readonly IntPtr BackingPtr;
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void AddNodeToBOM(IntPtr pBom, IntPtr pNode);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BillOfMaterials_ClearHighlights(IntPtr pBom);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BillOfMaterials_SetFreezeUpdates(IntPtr pBom, Boolean pFreeze);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern Int32 BillOfMaterials_GetSyncState(IntPtr pBom);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BillOfMaterials_SetActiveBomNode(IntPtr billOfMaterials, IntPtr bomNode);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BillOfMaterials_SetProductionVolume(IntPtr billOfMaterials, Int32 salesVolume);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BillOfMaterials_SetBOMAvailable(IntPtr billOfMaterials);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BillOfMaterials_SetBOMUnavailable(IntPtr billOfMaterials);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void SetHighlightedNodesInBOM(IntPtr pBom, IntPtr pNodeList);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BOMNodeList_AddNodeToOpaqueList(IntPtr pOpaqueList, IntPtr pNode);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern IntPtr BOMNodeList_CreateNewOpaqueBomNodeList();
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void ClearBomNodes(IntPtr pBom);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BillOfMaterials_AddObserver(IntPtr pBom, IntPtr observer);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BillOfMaterials_SetObserverSyncCompleted(IntPtr pBom, IntPtr pBridge);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BillOfMaterials_RemoveObserver(IntPtr pBom, IntPtr observer);
 

@@ -22,49 +22,49 @@ namespace Melrezo.Gateway.DotNetInterface
         /// </summary>
         public List<BomNode> Children;
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern IntPtr BOMNode_GetHiddenData(IntPtr pNode);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern IntPtr BOMNode_GetNameString(IntPtr pNode, StringBuilder s);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BOMNode_SetHiddenData(IntPtr pNode, IntPtr pData);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern IntPtr AllocateNewBOMNode(string pNodeName, string pNodeUnits, IntPtr pBom, Int32 pNodeType);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void AddNodeToBOMNode(IntPtr pParent, IntPtr pChild);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern IntPtr MIMaterial_Construct(IntPtr pNode, string pServerAddress, string pDatabaseKey, string pRecordHistoryGUID, string pRecordVersionGuid);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern IntPtr MIProcess_Construct(IntPtr pNode, string pServerAddress, string pDatabaseKey, string pRecordHistoryGUID, string pRecordVersionGuid);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern IntPtr BOMNode_GetMaterialAssignment(IntPtr pNode);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern IntPtr BOMNode_SetSelection(IntPtr pNode, bool isSelected);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern Int32 BOMNode_GetSelection(IntPtr pNode);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern IntPtr BOMNode_GetProcess(IntPtr pNode);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern IntPtr BOMNode_SetProcess(IntPtr pNode, IntPtr pProcess);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern IntPtr BOMNode_SetMaterial(IntPtr pNode, IntPtr pMaterial, Int32 pModelIdentity);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern IntPtr BOMNode_CopyNode(IntPtr pNode, string pNewNodeName);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BOMNode_SetValue(IntPtr pNode, double pValue, string pVolumeUnit);
 
         /// <summary>

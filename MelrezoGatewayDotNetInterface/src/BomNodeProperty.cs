@@ -17,23 +17,23 @@ namespace Melrezo.Gateway.DotNetInterface
         /// </summary>
         private int iterPtr;
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern Int32 BOMNode_GetNextPropertyIter(IntPtr pNode, Int32 pIter);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BOMNode_GetPropertyName(IntPtr pNode, Int32 pIter, StringBuilder s);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern Int32 BOMNode_GetPropertyType(IntPtr pNode, Int32 pIter);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern double BOMNode_GetPropertyDouble(IntPtr pNode, Int32 pIter);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         [return: MarshalAs(UnmanagedType.I1)]
         internal static extern bool BOMNode_GetPropertyBoolean(IntPtr pNode, Int32 pIter);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern void BOMNode_GetPropertyText(IntPtr pNode, Int32 pIter, StringBuilder s);
 
         public BomNodeProperty(IntPtr nodePtr)

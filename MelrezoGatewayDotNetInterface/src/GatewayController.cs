@@ -17,13 +17,13 @@ namespace Melrezo.Gateway.DotNetInterface
         public IntPtr SystemOptions;
         #endregion
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl)]
         internal static extern IntPtr GetBillOfMaterialsFromGateway(IntPtr pGateway);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl)]
         internal static extern IntPtr GetCommandQueueFromGateway(IntPtr pGateway);
 
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl)]
         private static extern void DestroyGateway(IntPtr GatewayPtr);
 
         internal GatewayController(IntPtr BackingPtr)

@@ -9,7 +9,7 @@ namespace Melrezo.Gateway.DotNetInterface
     /// </summary>
     public class GatewayFactory
     {
-        [DllImport("MelrezoGateway\\bin\\CBridgeCpp.dll",
+        [DllImport(Constants.CBridgeCppPath,
             CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         static extern Int32 MakeGateway(HostFactoryDelegate factory, string pAppName, string pAppIdentifier);
 
