@@ -108,7 +108,6 @@ namespace ADI2012
             // LoadContextFromArray.
             mContextData = new byte[0];
             mInventorApplication = hostingApplication;
-            SoftwareVersion softwareVersion = hostingApplication.SoftwareVersion;
 
             bomNodes = new Dictionary<string, BomNode>();
             assemblyNodes = new Dictionary<string, BomNode>();
@@ -317,7 +316,7 @@ namespace ADI2012
                             try
                             {
                                 p = userProperties[property.Label];
-                                p.Value = (object)property.Value;
+                                p.Value = property.Value;
                             }
                             catch (Exception)
                             {
@@ -429,8 +428,6 @@ namespace ADI2012
                         if (miMaterial != null)
                         {
                             string materialName = miMaterial.Name;
-                            double density = miMaterial.Density;
-                            string materialDbKey = miMaterial.DbKey;
                             try
                             {
                                 Inventor.Materials unitMaterials = partDocument.Materials;
@@ -450,7 +447,7 @@ namespace ADI2012
                                 string externalMaterialId = MaterialInfoSerializer.SerializeMaterialLink(miMaterial, 0);
                                 if (unitMaterial == null)
                                 {
-                                    unitMaterial = partDocument.Materials.Add(materialName, density);
+                                    unitMaterial = partDocument.Materials.Add(materialName, miMaterial.Density);
                                     UpdateMaterial(unitMaterial, miMaterial, externalMaterialId);
                                 }
                                 else
@@ -692,8 +689,7 @@ namespace ADI2012
                         property = propertySet[Constants.ProductionVolume];
                         try
                         {
-                            int productionVolume = (int)property.Value;
-                            return productionVolume;
+                            return (int)property.Value;
                         }
                         catch (Exception e)
                         {
@@ -728,8 +724,7 @@ namespace ADI2012
             // one subassembly therefore start from the same node state.
             if (documentNodes.ContainsKey(assemblyDocument.FullDocumentName))
             {
-                BomNode oldNode = documentNodes[assemblyDocument.FullDocumentName];
-                root = oldNode.Copy(assemblyDocument.FullDocumentName);
+                root = documentNodes[assemblyDocument.FullDocumentName].Copy(assemblyDocument.FullDocumentName);
             }
             else
             {
@@ -777,8 +772,7 @@ namespace ADI2012
                                         }
 
                                         // The reference key is stored on the node as an unmanaged BSTR
-                                        IntPtr unmanagedString = Marshal.StringToBSTR(combinedReferenceKey);
-                                        child.HiddenData = unmanagedString;
+                                        child.HiddenData = Marshal.StringToBSTR(combinedReferenceKey);
                                         childList.Add(child);
                                     }
                                 }
@@ -1381,8 +1375,7 @@ namespace ADI2012
             // With no root node, for example before the first sync, there is nothing to activate.
             else if (Gateway.BillOfMaterials.RootNodes.Count > 0)
             {
-                BomNode rootNode = Gateway.BillOfMaterials.RootNodes[0];
-                Gateway.BillOfMaterials.SetActiveBomNode(rootNode);
+                Gateway.BillOfMaterials.SetActiveBomNode(Gateway.BillOfMaterials.RootNodes[0]);
                 Trace.TraceInformation("ADIHostController: Set Active node to root node");
             }
 
@@ -1459,12 +1452,10 @@ namespace ADI2012
         {
             get
             {
-                bool syncing = true;
                 lock (lockObject)
                 {
-                    syncing = Syncing;
+                    return Syncing;
                 }
-                return syncing;
             }
             set
             {

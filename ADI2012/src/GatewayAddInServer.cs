@@ -37,7 +37,7 @@ namespace ADI2012
                 GuidAttribute gAttrib = (GuidAttribute)attribs[0];
                 // Gives the registry form of the GUID in braces, for example
                 // "{520f713d-74d9-4b47-8194-aaec79c38aaa}".
-                guid = "{" + gAttrib.Value.ToString() + "}";
+                guid = "{" + gAttrib.Value + "}";
                 }
             catch
                 {

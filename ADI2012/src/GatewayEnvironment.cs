@@ -136,8 +136,7 @@ namespace ADI2012
                 try
                 {
                     Trace.TraceInformation("OnNewEditObjectHandler: Trying to get Active Document from context");
-                    object activeDocumentObj = context.get_Value("ActiveDocument");
-                    AssemblyDocument activeDocumentAssembly = (AssemblyDocument)activeDocumentObj;
+                    AssemblyDocument activeDocumentAssembly = (AssemblyDocument)context.get_Value("ActiveDocument");
                     Trace.TraceInformation("OnNewEditObjectHandler: " +
                         "Assembly Document was found: {0}",
                         activeDocumentAssembly.InternalName);

@@ -122,9 +122,7 @@ namespace Melrezo.Gateway.DotNetInterface
         /// </summary>
         public BomNode Copy(string pNewNodeName)
         {
-            IntPtr CopyOfNodePtr = BOMNode_CopyNode(BackingPtr, pNewNodeName);
-
-            return new BomNode(Root, CopyOfNodePtr);
+            return new BomNode(Root, BOMNode_CopyNode(BackingPtr, pNewNodeName));
         }
 
         /// <summary>
@@ -150,8 +148,7 @@ namespace Melrezo.Gateway.DotNetInterface
         {
             get
             {
-                int isSelected = BOMNode_GetSelection(BackingPtr);
-                return !(isSelected == 0);
+                return BOMNode_GetSelection(BackingPtr) != 0;
             }
 
             set

@@ -42,10 +42,6 @@ namespace Inventor
         public Application Application { get; private set; }
     }
 
-    public class SoftwareVersion
-    {
-    }
-
     public class NameValueMap
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
@@ -68,13 +64,11 @@ namespace Inventor
             UserInterfaceManager = new UserInterfaceManager(this);
             ApplicationEvents = new ApplicationEvents();
             CommandManager = new CommandManager();
-            SoftwareVersion = new SoftwareVersion();
         }
 
         public UserInterfaceManager UserInterfaceManager { get; private set; }
         public ApplicationEvents ApplicationEvents { get; private set; }
         public CommandManager CommandManager { get; private set; }
-        public SoftwareVersion SoftwareVersion { get; private set; }
         public _Document ActiveDocument { get; set; }
 
         /// <summary>
