@@ -76,7 +76,7 @@ namespace ADI2012
 
         #region Member Fields
 
-        private const string MMelrezoProcessLinkString = "Melrezo Process Link";
+        private const string MelrezoProcessLinkString = "Melrezo Process Link";
 #pragma warning disable 0649
         private object lockObject = new object();
         private object SyncLock = new object();
@@ -221,7 +221,7 @@ namespace ADI2012
                             // The indexer throws when the property does not exist. That
                             // exception is how a missing property is detected here, and
                             // the catch then creates it.
-                            p = userProperties[MMelrezoProcessLinkString];
+                            p = userProperties[MelrezoProcessLinkString];
                             p.Value = process;
                         }
                         catch (Exception)
@@ -232,7 +232,7 @@ namespace ADI2012
                             {
                                 // The design here: I can assign a value with the Add method, but only 
                                 // at the time the property is created.
-                                userProperties.Add(process, MMelrezoProcessLinkString, null);
+                                userProperties.Add(process, MelrezoProcessLinkString, null);
                             }
                         }
                     }
@@ -863,7 +863,7 @@ namespace ADI2012
                     {
                         // A missing property throws here, and this empty catch turns that into "no
                         // process link".
-                        p = userProperties[MMelrezoProcessLinkString];
+                        p = userProperties[MelrezoProcessLinkString];
                     }
                     catch (Exception)
                     { }
@@ -880,7 +880,7 @@ namespace ADI2012
                             }
                             else
                             {
-                                Trace.TraceError("{0} property has invalid value: {1}", MMelrezoProcessLinkString, processLink);
+                                Trace.TraceError("{0} property has invalid value: {1}", MelrezoProcessLinkString, processLink);
                             }
                         }
                     }

@@ -12,10 +12,9 @@ namespace Melrezo.Gateway.DotNetInterface
     {
         private IntPtr nodePtr;
         /// <summary>
-        /// Holds a native iterator index, not a pointer; -1 means before the first property or past
-        /// the last.
+        /// The native iterator index; -1 means before the first property or past the last.
         /// </summary>
-        private int iterPtr;
+        private int iterIndex;
 
         [DllImport(Constants.CBridgeCppPath, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern Int32 BOMNode_GetNextPropertyIter(IntPtr pNode, Int32 pIter);
@@ -39,7 +38,7 @@ namespace Melrezo.Gateway.DotNetInterface
         public BomNodeProperty(IntPtr nodePtr)
         {
             this.nodePtr = nodePtr;
-            iterPtr = -1;
+            iterIndex = -1;
         }
 
         /// <summary>
@@ -48,8 +47,8 @@ namespace Melrezo.Gateway.DotNetInterface
         /// </summary>
         public bool next()
         {
-            iterPtr = BOMNode_GetNextPropertyIter(nodePtr, iterPtr);
-            return iterPtr != -1;
+            iterIndex = BOMNode_GetNextPropertyIter(nodePtr, iterIndex);
+            return iterIndex != -1;
         }
 
         public string Label
@@ -58,7 +57,7 @@ namespace Melrezo.Gateway.DotNetInterface
             {
                 // Names and text are cut to the 256-character buffer capacity.
                 StringBuilder s = new StringBuilder(256);
-                BOMNode_GetPropertyName(nodePtr, iterPtr, s);
+                BOMNode_GetPropertyName(nodePtr, iterIndex, s);
                 return s.ToString();
             }
         }
@@ -67,20 +66,20 @@ namespace Melrezo.Gateway.DotNetInterface
         {
             get
             {
-                Int32 type = BOMNode_GetPropertyType(nodePtr, iterPtr);
+                Int32 type = BOMNode_GetPropertyType(nodePtr, iterIndex);
                 // Native type codes map to three managed types: 0 to bool, 1 and 2 to double, 3
                 // and 4 to string.
                 switch (type)
                 {
                     case 0:
-                        return BOMNode_GetPropertyBoolean(nodePtr, iterPtr);
+                        return BOMNode_GetPropertyBoolean(nodePtr, iterIndex);
                     case 1:
                     case 2:
-                        return BOMNode_GetPropertyDouble(nodePtr, iterPtr);
+                        return BOMNode_GetPropertyDouble(nodePtr, iterIndex);
                     case 3:
                     case 4:
                         StringBuilder s = new StringBuilder(256);
-                        BOMNode_GetPropertyText(nodePtr, iterPtr, s);
+                        BOMNode_GetPropertyText(nodePtr, iterIndex, s);
                         return s.ToString();
                     // An unknown code is logged and yields null instead of throwing, so callers
                     // must handle a null value.

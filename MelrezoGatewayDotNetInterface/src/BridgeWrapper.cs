@@ -141,11 +141,11 @@ namespace Melrezo.Gateway.DotNetInterface
             if(StopNow)return;
             // subscriberId is zero until RegisterWithCommandQueue has run, so registration must
             // come first.
-            var q = PopCommandOffQueue(Gateway.CommandQueue.BackingPtr, subscriberId, pWaitTime);
+            var command = PopCommandOffQueue(Gateway.CommandQueue.BackingPtr, subscriberId, pWaitTime);
             Thread.Sleep(0);
             if(StopNow)return;
             Thread.Sleep(0);
-            HandleCommandOnHost(q, CBridge);
+            HandleCommandOnHost(command, CBridge);
         }
 
         /// <summary>
